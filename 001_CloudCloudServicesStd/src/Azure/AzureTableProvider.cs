@@ -161,6 +161,11 @@ public class AzureTableProvider : IDataBaseProvider
         }
     }
 
+    public void updateEntity(string project, string id, IDictionary<string, string> entity)
+    {
+        UpdateEntity(project, id, entity);
+    }
+
     public void DeleteEntity(string project, string id)
     {
         try

@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
-using Cloud.Client.CloudAccess;
-using Cloud.Client.CloudAccess.Exceptions;
 
 namespace Processor
 {

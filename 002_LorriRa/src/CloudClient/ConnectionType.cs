@@ -1,0 +1,11 @@
+namespace CloudClient
+{
+    /// <summary>
+    /// How a view reaches its content server.
+    /// </summary>
+    public enum ConnectionType
+    {
+        RawTcp,
+        WebSocket
+    }
+}

@@ -1,0 +1,9 @@
+namespace CloudClient.LorriRa.SpatialLambda
+{
+    /// <summary>
+    /// The data type of an attribute.
+    /// </summary>
+    public enum AttributeType
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace CloudClient.LorriRa.SpatialLambda
+{
+    /// <summary>
+    /// The pipeline applied to an entity.
+    /// </summary>
+    public class LambdaPipeline
+    {
+    }
+}
