@@ -214,13 +214,23 @@ public class AwsDynamoProvider : IDataBaseProvider
     }
 
     /// <summary>
-    /// No request reaches the table here: the result is always success with a fresh token, and the
-    /// token argument is returned only from the catch branch.
+    /// Sets the property with an UpdateItem conditioned on the item existing: success gives a fresh
+    /// token, and a missing item or a failed write gives Result false with the caller's token.
     /// </summary>
     public AtomicResult SetAtomicProperty(string project, string id, string property, string value, string token)
     {
         try
         {
+            var request = new UpdateItemRequest
+            {
+                TableName = _tableName,
+                Key = new Dictionary<string, AttributeValue> { { "ID", new AttributeValue { S = id } } },
+                UpdateExpression = "SET #property = :value",
+                ConditionExpression = "attribute_exists(#id)",
+                ExpressionAttributeNames = new Dictionary<string, string> { { "#property", property }, { "#id", "ID" } },
+                ExpressionAttributeValues = new Dictionary<string, AttributeValue> { { ":value", new AttributeValue { S = value } } }
+            };
+            _client.UpdateItemAsync(request).GetAwaiter().GetResult();
             var result = new AtomicResult { Result = true, Time = DateTime.UtcNow, Token = Guid.NewGuid().ToString() };
             _logger?.LogDebug("Set atomic property {Property} for entity {Id} in project {Project}", property, id, project);
             return result;

@@ -51,11 +51,10 @@ public static class FileUtil
                 file.MoveTo(fullName);
         }
 
-        // Subfolders are flattened: their files all land directly in destinationFolder, so
-        // same-named files from different folders keep only the first one moved. Emptied source
-        // folders are not deleted.
+        // Each subfolder moves into a subfolder of the same name, which keeps the tree shape, as
+        // CopyFolderTree does. Emptied source folders are not deleted.
         foreach (var subDirectory in directoryInfo.GetDirectories())
-            MoveFolder(subDirectory.FullName, destinationFolder);
+            MoveFolder(subDirectory.FullName, Path.Combine(destinationFolder, subDirectory.Name));
     }
 
     /// <summary>
@@ -84,8 +83,7 @@ public static class FileUtil
         foreach (var subDirectory in directoryInfo.GetDirectories())
         {
             var folder = Path.Combine(destinationFolder, subDirectory.Name);
-            // Each subfolder is recreated at the destination, which keeps the tree shape, unlike
-            // MoveFolder.
+            // Each subfolder is recreated at the destination, which keeps the tree shape.
             Directory.CreateDirectory(folder);
             CopyFolderTree(subDirectory.FullName, folder);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -209,24 +210,12 @@ public class FileDbProvider : IDataBaseProvider
             var json = File.ReadAllText(filePath);
             var properties = JsonConvert.DeserializeObject<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
             
-            if (properties.ContainsKey(propertyName))
-            {
-                // Newtonsoft yields a double only for JSON numbers with a fraction or exponent;
-                // whole numbers come back as long and string values as string, so those are
-                // replaced by the value rather than added to.
-                if (properties[propertyName] is double currentValue)
-                {
-                    properties[propertyName] = currentValue + value;
-                }
-                else
-                {
-                    properties[propertyName] = value;
-                }
-            }
-            else
-            {
-                properties[propertyName] = value;
-            }
+            // Newtonsoft yields a double, a long or a string, so the stored value is read back as
+            // text; a missing property or text that is no number counts as 0.
+            var currentValue = 0.0;
+            if (properties.TryGetValue(propertyName, out var stored))
+                double.TryParse(Convert.ToString(stored, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out currentValue);
+            properties[propertyName] = currentValue + value;
 
             var updatedJson = JsonConvert.SerializeObject(properties, Formatting.Indented);
             File.WriteAllText(filePath, updatedJson);
@@ -241,10 +230,6 @@ public class FileDbProvider : IDataBaseProvider
         }
     }
 
-    /// <summary>
-    /// Parsing as string values makes a file holding a number, such as one written by
-    /// AddValueAtomically, fail to load, and the method then returns null.
-    /// </summary>
     public IDictionary<string, string>? GetEntity(string tableName, string entityId)
     {
         try

@@ -114,23 +114,17 @@ public class FileStorageProvider : IStorageProvider
     {
         try
         {
-            // The prefix is treated as a sub-folder path, not a name prefix, so "img" matches
-            // files under "img/" but not "image.png".
-            var searchPath = string.IsNullOrEmpty(prefix) 
-                ? _storageFolderPath 
-                : Path.Combine(_storageFolderPath, prefix);
-
-            if (!Directory.Exists(searchPath))
-            {
-                return Task.FromResult<IEnumerable<string>>(new List<string>());
-            }
+            // The prefix is a plain name prefix, sanitized as keys are, so "img" matches
+            // "img/a.png" (stored as "img_a.png") and "im" also matches "image.png".
+            var namePrefix = string.IsNullOrEmpty(prefix) ? string.Empty : Path.GetFileName(GetFilePath(prefix));
 
             // The query is lazy, so the folder is read when the caller enumerates and exceptions
             // thrown then escape the catch below.
-            var files = Directory.GetFiles(searchPath, "*", SearchOption.AllDirectories)
+            var files = Directory.GetFiles(_storageFolderPath, "*", SearchOption.AllDirectories)
                 .Where(f => !f.EndsWith(".meta")) // Exclude metadata files
                 .Select(f => Path.GetRelativePath(_storageFolderPath, f))
-                .Select(f => f.Replace(Path.DirectorySeparatorChar, '/')); // Normalize path separators
+                .Select(f => f.Replace(Path.DirectorySeparatorChar, '/')) // Normalize path separators
+                .Where(f => f.StartsWith(namePrefix, StringComparison.Ordinal));
 
             return Task.FromResult(files);
         }
