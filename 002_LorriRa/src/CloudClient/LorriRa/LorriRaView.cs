@@ -324,20 +324,20 @@ namespace CloudClient.LorriRa
             try
             {
                 // Header layout: type at 0, operator at 1, view id at 5, cell id at 7 to 14, layer
-                // at 15, submesh at 16; payload starts at 17.
-                if (data.Length < 17) return; // Minimum header size
+                // at 15, submesh at 16, compressed flag at 17; payload starts at 18.
+                if (data.Length < 18) return; // Minimum header size
 
                 ushort operatorType = LorriRaUtility.raw_byte_to_short(data, 1);
                 ushort viewId = LorriRaUtility.raw_byte_to_short(data, 5);
                 ulong cellId = LorriRaUtility.raw_byte_to_long(data, 7);
                 byte layer = data[15];
                 byte submesh = data[16];
-                byte compressed = data[16];
+                byte compressed = data[17];
 
-                // A frame of exactly 17 bytes yields an empty payload, which is still passed to
+                // A frame of exactly 18 bytes yields an empty payload, which is still passed to
                 // decompression and the decoder.
-                var messageData = new byte[data.Length - 17];
-                Array.Copy(data, 17, messageData, 0, messageData.Length);
+                var messageData = new byte[data.Length - 18];
+                Array.Copy(data, 18, messageData, 0, messageData.Length);
 
                 if (compressed == 1)
                 {
@@ -370,19 +370,17 @@ namespace CloudClient.LorriRa
         {
             try
             {
-                // A 16-byte frame passes this check, but reading the compression flag at index 16
-                // then throws and is caught below.
-                if (data.Length < 16) return;
+                // Header layout: type at 0, view id at 5, cell id at 7 to 14, layer at 15,
+                // compressed flag at 16; payload starts at 17.
+                if (data.Length < 17) return;
 
                 ushort viewId = LorriRaUtility.raw_byte_to_short(data, 5);
                 ulong cellId = LorriRaUtility.raw_byte_to_long(data, 7);
                 byte layer = data[15];
                 byte compressed = data[16];
 
-                // Payload starts at offset 16 here, one byte earlier than in mesh frames, so the
-                // flag byte at 16 is part of messageData.
-                var messageData = new byte[data.Length - 16];
-                Array.Copy(data, 16, messageData, 0, messageData.Length);
+                var messageData = new byte[data.Length - 17];
+                Array.Copy(data, 17, messageData, 0, messageData.Length);
 
                 if (compressed == 1)
                 {

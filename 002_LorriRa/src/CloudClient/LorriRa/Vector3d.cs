@@ -19,15 +19,15 @@ namespace CloudClient.LorriRa
         public double x, y, z;
         
         /// <summary>
-        /// Subtracts vector a from vector b.
+        /// Subtracts vector b from vector a.
         /// </summary>
-        /// <param name="a">Source vector.</param>
-        /// <param name="b">Target vector.</param>
-        /// <returns>Result of b - a.</returns>
+        /// <param name="a">Vector subtracted from.</param>
+        /// <param name="b">Vector subtracted.</param>
+        /// <returns>Result of a - b.</returns>
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d { 
-            x = b.x - a.x, 
-            y = b.y - a.y, 
-            z = b.z - a.z 
+            x = a.x - b.x, 
+            y = a.y - b.y, 
+            z = a.z - b.z 
         };
         
         /// <summary>
@@ -38,8 +38,7 @@ namespace CloudClient.LorriRa
         /// <returns>Distance between points.</returns>
         public static double Distance(Vector3d a, Vector3d b)
         {
-            // With the reversed operator this is a - b componentwise; the sign does not matter
-            // because every component is squared.
+            // The sign does not matter because every component is squared.
             var diff = b - a;
             // Example: (0,0,0) to (3,4,0) gives sqrt(9 + 16) = 5.
             return Math.Sqrt(diff.x * diff.x + diff.y * diff.y + diff.z * diff.z);
