@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using CloudClient;
 using CloudClient.Services;
 
-namespace LorriRa.Tests.LorriRa;
+namespace LorriRa.Tests;
 
 public class LorriRaClientTests : IClassFixture<StandInFixture>
 {

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
-namespace LorriRa.Tests.LorriRa;
+namespace LorriRa.Tests;
 
 /// <summary>
 /// Starts the LorriRa stand-in (stubs/LorriRaStandIn) on two free loopback ports and stops it
