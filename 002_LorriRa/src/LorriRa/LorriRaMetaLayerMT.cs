@@ -90,7 +90,7 @@ namespace LorriRa
 	        for (var r = 0; r < regionsSize; r++)
 	        {
 		        var newRegion = new Region25D();
-		        newRegion.id = "";
+		        newRegion.id = LorriRaMetaSerializer.DeserializeStr(array);
 		        var pointCount = LorriRaMetaSerializer.DeserializeUShort(array);
 		        // With a count of 0, VFPoints stays null and the heights are not read.
 		        if (pointCount > 0)
@@ -127,6 +127,7 @@ namespace LorriRa
 		        PatternAttr = PatternAttr,
 		        PatternMin = PatternMin,
 		        PatternMax = PatternMax,
+		        Regions = Regions?.ConvertAll(region => region.Clone()),
 		        Properties = new Dictionary<string, string>(Properties)
 	        };
         }

@@ -60,14 +60,15 @@ namespace LorriRa
         }
 
         /// <summary>
-        /// The copy shares the same Layer object and starts with an empty ImageComponents list.
+        /// The copy shares the same Layer object and gets its own ImageComponents list.
         /// </summary>
         public override LorriRaMetaElement Clone()
         {
             return new LorriRaMetaIndexedMesh(Layer)
             {
                 Properties = new Dictionary<string, string>(Properties),
-                Version = Version
+                Version = Version,
+                ImageComponents = new List<byte>(ImageComponents)
             };
         }
     }
@@ -142,11 +143,12 @@ namespace LorriRa
         }
 
         /// <summary>
-        /// ImageComponents is not copied, so the clone's list starts empty.
+        /// The clone gets its own copy of ImageComponents.
         /// </summary>
         public override LorriRaMetaElement Clone() {
             return new LorriRaMetaVector() {
                 Properties = new Dictionary<string, string>(Properties),
+                ImageComponents = new List<byte>(ImageComponents),
                 Version = Version, IndexPageVersion = IndexPageVersion, Id = Id, Type = Type, SourceType = SourceType,
                 AABB_Min_X = AABB_Min_X, AABB_Min_Y = AABB_Min_Y, AABB_Min_Z = AABB_Min_Z,
                 AABB_Max_X = AABB_Max_X, AABB_Max_Y = AABB_Max_Y, AABB_Max_Z = AABB_Max_Z,
@@ -210,15 +212,16 @@ namespace LorriRa
             DeserializeProperties(array);
         }
         /// <summary>
-        /// The copy shares the LayerStack list with the original, and its ImageComponents list
-        /// starts empty.
+        /// The copy shares the LayerStack list with the original and gets its own ImageComponents
+        /// list.
         /// </summary>
         public override LorriRaMetaElement Clone()
         {
             return new LorriRaMetaBlockTree(LayerStack)
             {
                 Properties = new Dictionary<string, string>(Properties),
-                Version = Version
+                Version = Version,
+                ImageComponents = new List<byte>(ImageComponents)
             };
         }
     }

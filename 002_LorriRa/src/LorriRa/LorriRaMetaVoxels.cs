@@ -40,9 +40,8 @@ namespace LorriRa
             {
                 bool useDataFrame = false;
                 // Properties is read here, but when this runs from the constructor the object
-                // initializers have not yet set it. Deserialize calls this method again before
-                // DeserializeProperties, so the dataframe setting is also not visible at that
-                // point.
+                // initializers have not yet set it. Deserialize calls this method again after
+                // DeserializeProperties, so the dataframe setting read from the stream counts.
                 if (Properties.ContainsKey("lorrira_buffer_type"))
                     useDataFrame = (Properties["lorrira_buffer_type"] == "dataframe");
 
@@ -172,10 +171,10 @@ namespace LorriRa
                 string setAttribute = LorriRaMetaSerializer.DeserializeStr(array);
                 CustomAttributes.Add(setAttribute);
             }
-            // The offsets are rebuilt here because the sets were replaced after the constructor
-            // ran.
-            generateAttributeOffsets();
             DeserializeProperties(array);
+            // The offsets are rebuilt here because the sets and properties were replaced after
+            // the constructor ran.
+            generateAttributeOffsets();
         }
 
         /// <summary>
@@ -244,18 +243,21 @@ namespace LorriRa
                 var setAttribute = LorriRaMetaSerializer.DeserializeStr(array);
                 CustomAttributes.Add(setAttribute);
             }
-            generateAttributeOffsets();
             DeserializeProperties(array);
+            generateAttributeOffsets();
         }
 
         /// <summary>
-        /// OpId, OpA and OpB are not copied to the clone.
+        /// OpA and OpB are cloned deeply; the attribute sets are shared with the original.
         /// </summary>
         public override LorriRaMetaElement Clone() {
             return new LorriRaMetaVoxelsOperation(Attributes, CustomAttributes)
             {
                 Properties = new Dictionary<string, string>(Properties),
-                Version = Version
+                Version = Version,
+                OpId = OpId,
+                OpA = (LorriRaMetaVoxels)OpA?.Clone(),
+                OpB = (LorriRaMetaVoxels)OpB?.Clone()
             };
         }
 

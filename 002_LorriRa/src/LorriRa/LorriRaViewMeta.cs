@@ -195,10 +195,10 @@ namespace LorriRa
             foreach (var comp in Components)
             {
                 // Image references are resolved only after every component has been read, so an
-                // index may point to a later component.
-                if (comp.Type == (byte)LorriRaMetaComponentType.Surface)
+                // index may point to a later component. Only surface operations carry
+                // ImageComponents; layer stacks keep no images.
+                if (comp is LorriRaMetaSurfaceOperation surfOp)
                 {
-                    LorriRaMetaSurfaceOperation surfOp = (LorriRaMetaSurfaceOperation)comp;
                     surfOp.Images = new List<LorriRaMetaComponent>();
                     // Indices are single bytes, so only the first 255 components can be
                     // referenced. 0xFF means no component.

@@ -211,8 +211,8 @@ namespace LorriRa
             region.MaxHeight = MaxHeight;
             region.VFMinHeight = VFMinHeight;
             region.VFMaxHeight = VFMaxHeight;
-            region.VFPoints = new double[Points.Length];
-            for(int i = 0; i < Points.Length; i++)
+            region.VFPoints = new double[VFPoints.Length];
+            for(int i = 0; i < VFPoints.Length; i++)
                 region.VFPoints[i] = VFPoints[i];
 
             return region;
