@@ -201,24 +201,21 @@ static byte[] CellFrame(ushort viewId, JsonNode cell)
     var compressed = cell["compressed"]?.GetValue<bool>() ?? false;
     var coordinates = Values<double>(cell[isMesh ? "vertices" : "positions"]);
     var colors = Values<byte>(cell["colors"]);
+    var faces = Values<int>(cell["faces"]);
     var count = coordinates.Length / 3;
 
     var payload = new BinaryWriter(new MemoryStream());
     payload.Write(count);
     if (isMesh)
-        payload.Write(Values<int>(cell["faces"]).Length / 3);
+        payload.Write(faces.Length / 3);
     for (var axis = 0; axis < 3; axis++)
         for (var i = 0; i < count; i++)
             payload.Write(Quantise(coordinates[3 * i + axis]));
     payload.Write((byte)(colors.Length > 0 ? 1 : 0));
     payload.Write(colors);
-    if (isMesh)
-    {
-        var faces = Values<int>(cell["faces"]);
-        for (var corner = 0; corner < 3; corner++)
-            for (var i = 0; i < faces.Length / 3; i++)
-                payload.Write(faces[3 * i + corner]);
-    }
+    for (var corner = 0; corner < 3; corner++)
+        for (var i = 0; i < faces.Length / 3; i++)
+            payload.Write(faces[3 * i + corner]);
     var body = ((MemoryStream)payload.BaseStream).ToArray();
     if (compressed)
     {
