@@ -76,21 +76,21 @@ public class AzureProviderTests
         table.CreateEntity("e3", new Dictionary<string, string> { ["name"] = "default" });
         Assert.Throws<RequestFailedException>(() => table.CreateEntity("e1", new Dictionary<string, string> { ["project"] = "p1" }));
 
-        var entity = table.GetEntity("e1", "p1")!;
-        Assert.Equal("first", entity["name"]);
-        Assert.Equal("e1", entity["ID"]);
-        Assert.Equal("default", table.GetEntity("e3")!["name"]);
+        Assert.Equal(new Dictionary<string, string> { ["project"] = "p1", ["name"] = "first", ["count"] = "5", ["ID"] = "e1" }, table.GetEntity("e1", "p1"));
+        Assert.Equal(new Dictionary<string, string> { ["name"] = "default", ["ID"] = "e3" }, table.GetEntity("e3"));
+        Assert.Null(table.GetEntity("never"));
+        Assert.Null(table.GetEntity("e1", "p2"));
 
         table.updateEntity("p1", "e1", new Dictionary<string, string> { ["name"] = "renamed", ["ID"] = "ignored" });
-        entity = table.GetEntity("e1", "p1")!;
-        Assert.Equal("renamed", entity["name"]);
-        Assert.Equal("5", entity["count"]);
+        var renamed = new Dictionary<string, string> { ["project"] = "p1", ["name"] = "renamed", ["count"] = "5", ["ID"] = "e1" };
+        Assert.Equal(renamed, table.GetEntity("e1", "p1"));
 
-        Assert.Equal(new[] { "e1", "e2" }, table.GetProjectEntities("p1", Array.Empty<string>()).Select(e => e["ID"]).OrderBy(i => i));
+        Assert.Equal(new IDictionary<string, string>[] { renamed, new Dictionary<string, string> { ["project"] = "p1", ["name"] = "second", ["ID"] = "e2" } },
+            table.GetProjectEntities("p1", Array.Empty<string>()).OrderBy(e => e["ID"]));
 
         table.DeleteEntity("p1", "e2");
         table.DeleteEntity("p1", "e2");
-        Assert.Throws<RequestFailedException>(() => table.GetEntity("e2", "p1"));
+        Assert.Null(table.GetEntity("e2", "p1"));
     }
 
     [Fact]

@@ -29,11 +29,11 @@ public class AzureTableProvider : IDataBaseProvider
             // CreateEntity uses the same "default" when its dictionary has no "project" key, so
             // those records are read back here with an empty project.
             var partitionKey = string.IsNullOrEmpty(project) ? "default" : project;
-            var response = _tableClient.GetEntity<TableEntity>(partitionKey, id);
+            var response = _tableClient.GetEntityIfExists<TableEntity>(partitionKey, id);
             
             if (response.HasValue)
             {
-                var entity = response.Value;
+                var entity = response.Value!;
                 var result = new Dictionary<string, string>();
                 
                 // System columns are left out. Values are turned into text with ToString, so a
@@ -42,7 +42,7 @@ public class AzureTableProvider : IDataBaseProvider
                 foreach (var property in entity)
                 {
                     if (property.Key != "PartitionKey" && property.Key != "RowKey" && 
-                        property.Key != "Timestamp" && property.Key != "ETag")
+                        property.Key != "Timestamp" && property.Key != "odata.etag")
                     {
                         result[property.Key] = property.Value?.ToString() ?? string.Empty;
                     }
@@ -81,7 +81,7 @@ public class AzureTableProvider : IDataBaseProvider
                 foreach (var property in entity)
                 {
                     if (property.Key != "PartitionKey" && property.Key != "RowKey" && 
-                        property.Key != "Timestamp" && property.Key != "ETag")
+                        property.Key != "Timestamp" && property.Key != "odata.etag")
                     {
                         result[property.Key] = property.Value?.ToString() ?? string.Empty;
                     }
