@@ -106,5 +106,10 @@ public class AwsProviderTests
         await ec2.TerminateInstanceAsync(id);
         Assert.Contains(await ec2.GetInstanceStatusAsync(id), new[] { "shutting-down", "terminated" });
         await Assert.ThrowsAnyAsync<Exception>(() => ec2.GetInstanceStatusAsync("i-0000000000000000"));
+
+        // More than 50 tags fail after the launch; the launched instance does not stay running.
+        var tooMany = Enumerable.Range(0, 51).ToDictionary(i => "tag" + i, i => "v");
+        await Assert.ThrowsAnyAsync<Exception>(() => ec2.LaunchInstanceAsync("ami-12345678", "t2.micro", tooMany));
+        Assert.DoesNotContain(await ec2.ListInstancesAsync(), i => i["State"] is "pending" or "running");
     }
 }

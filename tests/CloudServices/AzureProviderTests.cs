@@ -62,6 +62,10 @@ public class AzureProviderTests
 
         await queue.SendMessageAsync("second");
         await raw.SendMessageAsync("plain text");
+        // Deleting a message behind others deletes that one and leaves the others visible.
+        await queue.SendMessageAsync("third");
+        var third = (await raw.PeekMessagesAsync(32)).Value.Last();
+        await queue.DeleteMessageAsync(third.MessageId);
         Assert.Equal(new[] { "plain text", "second" }, (await queue.ReceiveMessagesAsync()).OrderBy(m => m));
         await queue.DeleteMessageAsync("not-an-id");
         Assert.Equal(2, await queue.GetMessageCountAsync());
@@ -99,10 +103,16 @@ public class AzureProviderTests
         IDataBaseProvider table = new AzureTableProvider(UniqueName("table"), ConnectionString);
         table.CreateEntity("e1", new Dictionary<string, string> { ["project"] = "p1", ["count"] = "5", ["word"] = "abc" });
 
-        var set = table.SetAtomicProperty("p1", "e1", "state", "busy", "caller-token");
+        var set = table.SetAtomicProperty("p1", "e1", "state", "busy", "");
         Assert.True(set.Result);
-        Assert.NotEqual("caller-token", set.Token);
         Assert.Equal("busy", table.GetEntity("e1", "p1")!["state"]);
+
+        // The returned token guards the next write; a stale or unknown one is refused.
+        var next = table.SetAtomicProperty("p1", "e1", "state", "done", set.Token);
+        Assert.True(next.Result);
+        Assert.False(table.SetAtomicProperty("p1", "e1", "state", "lost", set.Token).Result);
+        Assert.False(table.SetAtomicProperty("p1", "e1", "state", "lost", "caller-token").Result);
+        Assert.Equal("done", table.GetEntity("e1", "p1")!["state"]);
 
         var missing = table.SetAtomicProperty("p1", "nope", "state", "busy", "caller-token");
         Assert.False(missing.Result);

@@ -40,6 +40,10 @@ public class FileProviderTests : IDisposable
         await storage.DeleteFileAsync("never-there");
         Assert.False(await storage.FileExistsAsync("img/a.png"));
         Assert.False(File.Exists(Path.Combine(_root, "storage", "img_a.png.meta")));
+
+        // A failed write reaches the caller: here a folder stands where the file would go.
+        Directory.CreateDirectory(Path.Combine(_root, "storage", "taken"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => storage.UploadFileAsync("taken", Text("data")));
     }
 
     [Fact]

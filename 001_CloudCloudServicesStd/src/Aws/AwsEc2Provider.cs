@@ -46,8 +46,8 @@ public class AwsEc2Provider : IInstanceProvider
             var response = await _client.RunInstancesAsync(request);
             var instanceId = response.Reservation.Instances.First().InstanceId;
 
-            // Tags go on in a second call. If tagging fails the instance keeps running untagged,
-            // and the exception still rises to the caller without the ID.
+            // Tags go on in a second call. If tagging fails the instance is terminated, since its ID
+            // never reaches the caller, and the exception rises to the caller.
             if (tags?.Any() == true)
             {
                 var tagRequest = new CreateTagsRequest
@@ -55,7 +55,15 @@ public class AwsEc2Provider : IInstanceProvider
                     Resources = new List<string> { instanceId },
                     Tags = tags.Select(kvp => new Tag { Key = kvp.Key, Value = kvp.Value }).ToList()
                 };
-                await _client.CreateTagsAsync(tagRequest);
+                try
+                {
+                    await _client.CreateTagsAsync(tagRequest);
+                }
+                catch
+                {
+                    await _client.TerminateInstancesAsync(new TerminateInstancesRequest { InstanceIds = new List<string> { instanceId } });
+                    throw;
+                }
             }
 
             _logger?.LogDebug("Launched EC2 instance: {InstanceId}", instanceId);

@@ -105,10 +105,13 @@ public class AzureQueueProvider : IQueueProvider
     {
         try
         {
-            // For Azure Storage Queue, we need to receive messages to delete them
-            // This is a simplified implementation
-            var response = await _queueClient.ReceiveMessagesAsync(1);
+            // For Azure Storage Queue, we need to receive messages to delete them. The first 32
+            // visible messages (the service's maximum) are searched, and the others received are
+            // made visible again.
+            var response = await _queueClient.ReceiveMessagesAsync(32);
             var message = response.Value.FirstOrDefault(m => m.MessageId == messageId);
+            foreach (var other in response.Value.Where(m => m != message))
+                await _queueClient.UpdateMessageAsync(other.MessageId, other.PopReceipt, other.Body, TimeSpan.Zero);
 
             if (message != null)
             {

@@ -68,9 +68,10 @@ public class AzureTableProvider : IDataBaseProvider
         {
             var results = new List<IDictionary<string, string>>();
             
-            // CreateQueryFilter writes project as an escaped string literal. Project is used as
-            // given, with no "default" fallback.
-            var query = _tableClient.Query<TableEntity>(TableClient.CreateQueryFilter($"PartitionKey eq {project}"));
+            // CreateQueryFilter writes project as an escaped string literal. An empty project reads
+            // the "default" partition, as in the other methods.
+            var partitionKey = string.IsNullOrEmpty(project) ? "default" : project;
+            var query = _tableClient.Query<TableEntity>(TableClient.CreateQueryFilter($"PartitionKey eq {partitionKey}"));
             
             // The query pages lazily, but every row in the partition is collected into memory
             // before returning.
@@ -182,26 +183,27 @@ public class AzureTableProvider : IDataBaseProvider
     }
 
     /// <summary>
-    /// Writes one property under optimistic concurrency. Every failure, including a conflicting
-    /// write between the read and the update, gives Result false with the caller's token echoed
-    /// back, instead of an exception.
+    /// Writes one property under optimistic concurrency. The token is the ETag that an earlier call
+    /// returned; an empty token uses the ETag just read. Every failure, including a token that no
+    /// longer matches or a conflicting write between the read and the update, gives Result false
+    /// with the caller's token echoed back, instead of an exception.
     /// </summary>
     public AtomicResult SetAtomicProperty(string project, string id, string property, string value, string token)
     {
         try
         {
             var partitionKey = string.IsNullOrEmpty(project) ? "default" : project;
-            var response = _tableClient.GetEntity<TableEntity>(partitionKey, id);
+            var response = _tableClient.GetEntityIfExists<TableEntity>(partitionKey, id);
             
             if (response.HasValue)
             {
-                var entity = response.Value;
+                var entity = response.Value!;
                 // Replace mode writes back the whole entity as read, so the other properties keep
                 // the values from that read.
                 entity[property] = value;
                 
                 // Update with ETag to ensure atomicity
-                _tableClient.UpdateEntity(entity, entity.ETag, TableUpdateMode.Replace);
+                var update = _tableClient.UpdateEntity(entity, string.IsNullOrEmpty(token) ? entity.ETag : new ETag(token), TableUpdateMode.Replace);
                 
                 _logger?.LogDebug("Set atomic property {Property} for entity {Id} in project {Project}", 
                     property, id, project);
@@ -210,7 +212,7 @@ public class AzureTableProvider : IDataBaseProvider
                 {
                     Result = true,
                     Time = DateTime.UtcNow,
-                    Token = entity.ETag.ToString() ?? Guid.NewGuid().ToString()
+                    Token = update.Headers.ETag?.ToString() ?? Guid.NewGuid().ToString()
                 };
             }
             
@@ -244,11 +246,11 @@ public class AzureTableProvider : IDataBaseProvider
         try
         {
             var partitionKey = string.IsNullOrEmpty(project) ? "default" : project;
-            var response = _tableClient.GetEntity<TableEntity>(partitionKey, id);
+            var response = _tableClient.GetEntityIfExists<TableEntity>(partitionKey, id);
             
             if (response.HasValue)
             {
-                var entity = response.Value;
+                var entity = response.Value!;
                 
                 // Get current value and add to it
                 var currentValue = 0.0;

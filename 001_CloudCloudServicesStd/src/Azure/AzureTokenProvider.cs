@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Azure.Storage.Blobs;
 using Azure.Storage.Sas;
 using Microsoft.Extensions.Logging;
@@ -5,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace Cloud.CloudServices.Std.Azure;
 
 /// <summary>
-/// Issues blob SAS tokens and tracks them in an in-process dictionary. Validation and revocation
+/// Issues blob SAS tokens and tracks them in an in-process concurrent dictionary. Validation and revocation
 /// see only tokens issued by this instance, and all of them are lost when the process ends.
 /// </summary>
 public class AzureTokenProvider : ITokenProvider
@@ -13,13 +14,13 @@ public class AzureTokenProvider : ITokenProvider
     private readonly BlobContainerClient _containerClient;
     private readonly int _expirationMinutes;
     private readonly ILogger? _logger;
-    private readonly Dictionary<string, TokenInfo> _tokenStore;
+    private readonly ConcurrentDictionary<string, TokenInfo> _tokenStore;
 
     public AzureTokenProvider(string connectionString, string containerName, int expirationMinutes, ILogger? logger = null)
     {
         _expirationMinutes = expirationMinutes;
         _logger = logger;
-        _tokenStore = new Dictionary<string, TokenInfo>();
+        _tokenStore = new ConcurrentDictionary<string, TokenInfo>();
         
         _containerClient = new BlobContainerClient(connectionString, containerName);
         
@@ -137,8 +138,7 @@ public class AzureTokenProvider : ITokenProvider
     public void CleanupExpiredTokens()
     {
         var now = DateTime.UtcNow;
-        // Keys are copied first because removing from a Dictionary while enumerating it throws.
-        // Revoked tokens stay in the store until they expire.
+        // Keys are copied first, then removed. Revoked tokens stay in the store until they expire.
         var expiredTokens = _tokenStore
             .Where(kvp => kvp.Value.ExpiresAt < now)
             .Select(kvp => kvp.Key)
@@ -146,7 +146,7 @@ public class AzureTokenProvider : ITokenProvider
             
         foreach (var expiredToken in expiredTokens)
         {
-            _tokenStore.Remove(expiredToken);
+            _tokenStore.TryRemove(expiredToken, out _);
         }
         
         if (expiredTokens.Any())

@@ -63,14 +63,13 @@ public class FileStorageProvider : IStorageProvider
             }
 
             _logger?.LogDebug($"File uploaded: {key}");
-            // Failures are logged and swallowed, so callers see a completed task either way and
-            // cannot tell success from failure.
+            // Failures are logged and handed to the caller as a faulted task.
             return Task.FromResult(true);
         }
         catch (Exception ex)
         {
             _logger?.LogError($"Failed to upload file {key}: {ex.Message}");
-            return Task.FromResult(false);
+            return Task.FromException(ex);
         }
     }
 
@@ -100,7 +99,7 @@ public class FileStorageProvider : IStorageProvider
         catch (Exception ex)
         {
             _logger?.LogError($"Failed to delete file {key}: {ex.Message}");
-            return Task.FromResult(false);
+            return Task.FromException(ex);
         }
     }
 
