@@ -45,10 +45,15 @@ public class GeometryTests
         var region = new Region25D();
         region.loadFromString("1,-10,30,0,5,100,0");
 
+        var clone = region.Clone();
         region.updateVFCoords(Identity());
 
         Assert.Equal(new[] { 0.0, 5, 100, 0 }, region.VFPoints);
         Assert.Equal((-10.0, 30.0), (region.VFMinHeight, region.VFMaxHeight));
+
+        // A clone taken before the VF coordinates keeps the outline and computes the same ones.
+        clone.updateVFCoords(Identity());
+        Assert.Equal(region.VFPoints, clone.VFPoints);
     }
 
     [Fact]
@@ -68,6 +73,13 @@ public class GeometryTests
         // Cells of 60 units: X 0..1, Z 0..1, one unclipped block.
         var block = Assert.Single(ortho);
         Assert.Equal((0, 1, 0, 0, 0, 1, 1), (block.cellX0, block.cellX1, block.cellY0, block.cellY1, block.cellZ0, block.cellZ1, block.lod));
+
+        // Negative coordinates fall in the cells below zero: X -40..-10 is cells -2..-1.
+        var negative = new Region25D();
+        negative.loadFromString("1,0,30,-40,0,-10,0,-10,70");
+        var below = Assert.Single(negative.breakdownRegion(0, 4, Identity())!);
+        Assert.Equal((-2, -1), (below.cellX0, below.cellX1));
+        Assert.Equal(-2, Assert.Single(negative.breakdownRegionOrtho(0, 4, Identity())!).cellX0);
 
         Assert.Null(region.breakdownRegion(0, 2, null!));
         Assert.Null(region.breakdownRegionOrtho(0, 2, null!));

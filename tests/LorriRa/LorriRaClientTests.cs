@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using CloudClient;
+using CloudClient.Connections;
+using CloudClient.Interfaces;
 using CloudClient.Services;
 
 namespace LorriRa.Tests;
@@ -103,6 +105,24 @@ public class LorriRaClientTests : IClassFixture<StandInFixture>
         await client.DisconnectFromContentServerAsync();
         Assert.False(client.IsConnectedToContentServer);
         Assert.False(await client.SendEchoToContentServerAsync(new byte[] { 1 }));
+    }
+
+    [Theory]
+    [InlineData(ConnectionType.RawTcp)]
+    [InlineData(ConnectionType.WebSocket)]
+    public async Task Connection_DisconnectsOnceAndStaysUpWhenReconnected(ConnectionType type)
+    {
+        using ILorriRaConnection connection = type == ConnectionType.RawTcp ? new LorriRaRawConnection() : new LorriRaWebSocketConnection();
+        var port = type == ConnectionType.RawTcp ? _standIn.TcpPort : _standIn.HttpPort;
+        var disconnects = 0;
+        connection.OnDisconnected += () => Interlocked.Increment(ref disconnects);
+
+        Assert.True(await connection.ConnectAsync("127.0.0.1", port));
+        await connection.DisconnectAsync();
+        Assert.True(await connection.ConnectAsync("127.0.0.1", port));
+        await Task.Delay(500);
+        Assert.Equal(1, disconnects);
+        Assert.True(connection.IsConnected);
     }
 
     [Fact]

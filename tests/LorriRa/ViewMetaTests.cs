@@ -1,3 +1,4 @@
+using System.Globalization;
 using LorriRa;
 
 namespace LorriRa.Tests;
@@ -34,6 +35,7 @@ public class ViewMetaTests
             Inputs = new Dictionary<string, string> { ["input_value_a"] = "v", ["input_type_a"] = "1", ["input_filter_a"] = "0", ["input_label_a"] = "A" } };
         var mt = new LorriRaMetaLayerMT { Id = "mt", Config = Config, Query = "q", ColorAttr = "au", ColorMax = 5 };
         mt.Regions.Add(Region("r1"));
+        mt.Regions.Add(new Region25D { id = "empty", VFPoints = Array.Empty<double>(), VFMinHeight = 1, VFMaxHeight = 2 });
         var layerStack = Stack(
             new LorriRaMetaLayerHM { Id = "hm", Config = Config, MinLOD = 2, ColorAttr = "z", ColorMax = 1 },
             new LorriRaMetaLayerBM { Id = "bm", Config = Config, BlockModelType = 3, AABB_Max_X = 10 },
@@ -122,6 +124,37 @@ public class ViewMetaTests
         Assert.Equal((-1, 1, 2), (dataFrame.attributeOffsets[(int)LorriRaVoxelAttribute.Volume],
             dataFrame.attributeOffsets[(int)LorriRaVoxelAttribute.Color], dataFrame.attributeOffsets[(int)LorriRaVoxelAttribute.Material]));
         Assert.Equal(new[] { 3 }, dataFrame.customAttributeOffsets);
+        var clonedFrame = (LorriRaMetaVoxelsFinal)dataFrame.Clone();
+        Assert.Equal(dataFrame.attributeOffsets, clonedFrame.attributeOffsets);
+        Assert.Equal(dataFrame.customAttributeOffsets, clonedFrame.customAttributeOffsets);
+
+        // A clone's lists are its own.
+        var clonedOrtho = (LorriRaMetaOrthoImagery)view.Clone().Components[2];
+        clonedOrtho.WMS_Layers.Add("lakes");
+        Assert.Equal(new[] { "roads", "rivers" }, ((LorriRaMetaOrthoImagery)view.Components[2]).WMS_Layers);
+    }
+
+    [Fact]
+    public void PythonLayer_ReadsBackUnderAnotherCulture()
+    {
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        var stream = new MemoryStream();
+        var before = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = comma;
+            new LorriRaMetaLayerPython { Id = "py", Code = "x", VoxelSize = 0.5, OriginX = 1.25, Inputs = new Dictionary<string, string>() }.Serialize(stream);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = before;
+        }
+        stream.Position = 1;
+        var read = new LorriRaMetaLayerPython();
+        read.Deserialize(stream);
+        Assert.Equal((0.5, 1.25), (read.VoxelSize, read.OriginX));
     }
 
     [Fact]

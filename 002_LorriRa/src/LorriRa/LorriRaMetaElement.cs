@@ -12,10 +12,6 @@ namespace LorriRa
     /// </summary>
     public static class LorriRaMetaSerializer
     {
-    /// <summary>
-    /// Shared scratch buffer for SerializeUShort, reused on every call.
-    /// </summary>
-    static readonly byte[] intBytes = new byte[2];
 	/// <summary>
 	/// Writes a two-byte length and then the ASCII bytes, so "abc" takes 5 bytes. Null and empty
 	/// both write length 0, so null reads back as "".
@@ -69,10 +65,12 @@ namespace LorriRa
         return Convert.ToBase64String(readByte);
     }
     /// <summary>
-    /// Writes the low byte first, so 0x0102 becomes 02 01.
+    /// Writes the low byte first, so 0x0102 becomes 02 01. Each call fills its own buffer, so
+    /// threads that serialize at the same time do not share one.
     /// </summary>
     public static void SerializeUShort(ushort value, Stream array)
     {
+        var intBytes = new byte[2];
 		for (int n = 0; n < 2; n++)
 		{
 			intBytes[n] = (byte) value;

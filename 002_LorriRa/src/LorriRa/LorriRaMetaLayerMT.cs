@@ -92,18 +92,15 @@ namespace LorriRa
 		        var newRegion = new Region25D();
 		        newRegion.id = LorriRaMetaSerializer.DeserializeStr(array);
 		        var pointCount = LorriRaMetaSerializer.DeserializeUShort(array);
-		        // With a count of 0, VFPoints stays null and the heights are not read.
-		        if (pointCount > 0)
+		        // Serialize writes both heights even with a count of 0, so they are always read.
+		        newRegion.VFPoints = new double[2 * pointCount];
+		        for (var i = 0; i < 2 * pointCount; i++)
 		        {
-			        newRegion.VFPoints = new double[2 * pointCount];
-			        for (var i = 0; i < 2 * pointCount; i++)
-			        {
-				        newRegion.VFPoints[i] = LorriRaMetaSerializer.DeserializeDouble(array);
-			        }
-
-			        newRegion.VFMinHeight = LorriRaMetaSerializer.DeserializeDouble(array);
-			        newRegion.VFMaxHeight = LorriRaMetaSerializer.DeserializeDouble(array);
+			        newRegion.VFPoints[i] = LorriRaMetaSerializer.DeserializeDouble(array);
 		        }
+
+		        newRegion.VFMinHeight = LorriRaMetaSerializer.DeserializeDouble(array);
+		        newRegion.VFMaxHeight = LorriRaMetaSerializer.DeserializeDouble(array);
 
 		        // Regions are appended without clearing, so reading into a used instance keeps its
 		        // earlier entries.

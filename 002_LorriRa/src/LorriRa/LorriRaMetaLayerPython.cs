@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 
@@ -19,7 +20,8 @@ namespace LorriRa
         public double OriginZ;
 
         /// <summary>
-        /// Code.Clone returns the same string instance. Inputs and Properties get new dictionaries.
+        /// Code.Clone returns the same string instance, and a null Code stays null. Inputs and
+        /// Properties get new dictionaries.
         /// </summary>
         public override LorriRaMetaElement Clone()
         {
@@ -27,7 +29,7 @@ namespace LorriRa
 	        {
 		        Version = Version,
 		        Id = Id,
-		        Code = (string)Code.Clone(),
+		        Code = (string)Code?.Clone(),
 		        Inputs = new Dictionary<string, string>(Inputs),
 		        OriginX = OriginX,
 		        OriginY = OriginY,
@@ -47,10 +49,12 @@ namespace LorriRa
 			base.Serialize(array);
 			LorriRaMetaSerializer.SerializeUShort(Version, array);
 			LorriRaMetaSerializer.SerializeStr(Id, array);
-			LorriRaMetaSerializer.SerializeStr(VoxelSize.ToString(), array);
-			LorriRaMetaSerializer.SerializeStr(OriginX.ToString(), array);
-			LorriRaMetaSerializer.SerializeStr(OriginY.ToString(), array);
-			LorriRaMetaSerializer.SerializeStr(OriginZ.ToString(), array);
+			// Numbers are written and read as invariant-culture text, so a file reads the same
+			// under every culture.
+			LorriRaMetaSerializer.SerializeStr(VoxelSize.ToString(CultureInfo.InvariantCulture), array);
+			LorriRaMetaSerializer.SerializeStr(OriginX.ToString(CultureInfo.InvariantCulture), array);
+			LorriRaMetaSerializer.SerializeStr(OriginY.ToString(CultureInfo.InvariantCulture), array);
+			LorriRaMetaSerializer.SerializeStr(OriginZ.ToString(CultureInfo.InvariantCulture), array);
 			LorriRaMetaSerializer.SerializeStr(Code, array);
 			var inputLayers = new List<string[]>();
 			foreach (var pair in Inputs)
@@ -90,10 +94,10 @@ namespace LorriRa
 	        base.Deserialize(array);
 	        Version = LorriRaMetaSerializer.DeserializeUShort(array);
 	        Id = LorriRaMetaSerializer.DeserializeStr(array);
-	        VoxelSize = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array));
-	        OriginX = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array));
-	        OriginY = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array));
-	        OriginZ = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array));
+	        VoxelSize = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array), CultureInfo.InvariantCulture);
+	        OriginX = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array), CultureInfo.InvariantCulture);
+	        OriginY = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array), CultureInfo.InvariantCulture);
+	        OriginZ = Convert.ToDouble(LorriRaMetaSerializer.DeserializeStr(array), CultureInfo.InvariantCulture);
 	        Code = LorriRaMetaSerializer.DeserializeStr(array);
 	        // Convert.ToInt32 throws if the count text is not a valid integer.
 	        var layers = Convert.ToInt32(LorriRaMetaSerializer.DeserializeStr(array));

@@ -165,9 +165,9 @@ namespace LorriRa
                 WMS_ExceptionFormat = LorriRaMetaSerializer.DeserializeStr(array);
                 WMS_CRS = LorriRaMetaSerializer.DeserializeStr(array);
                 WMS_LayerCount = (byte)array.ReadByte();
-                // Layers are appended to the existing list rather than to a fresh one.
-                // Deserializing into an instance that already has layers keeps the old entries in
-                // front of the new ones.
+                // The list is cleared first, so an instance that already has layers holds only the
+                // ones read.
+                WMS_Layers.Clear();
                 for (byte i = 0; i < WMS_LayerCount; ++i)
                 {
                     string layerId = LorriRaMetaSerializer.DeserializeStr(array);
@@ -196,8 +196,8 @@ namespace LorriRa
         }
 
         /// <summary>
-        /// WMS_Layers is shared by reference with the copy, so adding to or removing from either
-        /// list changes both records.
+        /// WMS_Layers is copied into a new list, so adding to or removing from either list leaves
+        /// the other record as it was.
         /// </summary>
         public override LorriRaMetaElement Clone()
         {
@@ -217,7 +217,7 @@ namespace LorriRa
                 Overlay = Overlay,
                 MinLOD = MinLOD,
                 IsWMS = IsWMS, WMS_ServerURL = WMS_ServerURL, WMS_Version = WMS_Version, WMS_MapSize = WMS_MapSize, WMS_MapFormat = WMS_MapFormat, WMS_ExceptionFormat = WMS_ExceptionFormat, WMS_CRS = WMS_CRS, WMS_LayerCount = WMS_LayerCount,
-                WMS_Layers = WMS_Layers,
+                WMS_Layers = new List<string>(WMS_Layers),
                 WMS_InputWorldDatum = WMS_InputWorldDatum, WMS_InputWorldProjection = WMS_InputWorldProjection,
                 WMS_ProjectionParameter0 = WMS_ProjectionParameter0,
                 WMS_ProjectionParameter1 = WMS_ProjectionParameter1,

@@ -179,15 +179,17 @@ namespace LorriRa
 
         /// <summary>
         /// The clone shares the layer list, the merge modes and the attribute sets with the
-        /// original.
+        /// original. Its offsets are rebuilt once its properties are set.
         /// </summary>
         public override LorriRaMetaElement Clone()
         {
-            return new LorriRaMetaVoxelsFinal(LayerStack, LayerMergeModes, Attributes, CustomAttributes)
+            var clone = new LorriRaMetaVoxelsFinal(LayerStack, LayerMergeModes, Attributes, CustomAttributes)
             {
                 Properties = new Dictionary<string, string>(Properties),
                 Version = Version
             };
+            clone.generateAttributeOffsets();
+            return clone;
         }
     }
 
@@ -248,10 +250,11 @@ namespace LorriRa
         }
 
         /// <summary>
-        /// OpA and OpB are cloned deeply; the attribute sets are shared with the original.
+        /// OpA and OpB are cloned deeply; the attribute sets are shared with the original. The
+        /// offsets are rebuilt once the properties are set.
         /// </summary>
         public override LorriRaMetaElement Clone() {
-            return new LorriRaMetaVoxelsOperation(Attributes, CustomAttributes)
+            var clone = new LorriRaMetaVoxelsOperation(Attributes, CustomAttributes)
             {
                 Properties = new Dictionary<string, string>(Properties),
                 Version = Version,
@@ -259,6 +262,8 @@ namespace LorriRa
                 OpA = (LorriRaMetaVoxels)OpA?.Clone(),
                 OpB = (LorriRaMetaVoxels)OpB?.Clone()
             };
+            clone.generateAttributeOffsets();
+            return clone;
         }
 
         /// <summary>

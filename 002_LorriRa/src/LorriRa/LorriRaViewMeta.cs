@@ -230,7 +230,7 @@ namespace LorriRa
 
             // Deserialize Region25D
             ushort region25DCount = LorriRaMetaSerializer.DeserializeUShort(array);
-            // When the count is zero, Region25D keeps whatever value it had before this call.
+            // When the count is zero, Region25D is cleared, as ClippingPlanes is above.
             if (region25DCount > 0)
             {
                 this.Region25D = new Region25D();
@@ -241,6 +241,10 @@ namespace LorriRa
                 }
                 this.Region25D.VFMinHeight = LorriRaMetaSerializer.DeserializeDouble(array);
                 this.Region25D.VFMaxHeight = LorriRaMetaSerializer.DeserializeDouble(array);
+            }
+            else
+            {
+                this.Region25D = null;
             }
 
             this.Materials = new List<Material>();

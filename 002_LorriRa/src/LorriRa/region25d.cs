@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace LorriRa
 {
@@ -19,6 +20,7 @@ namespace LorriRa
         /// <summary>
         /// Expected format: "1,min,max,x0,y0,x1,y1,...". Returns false on a wrong tag, fewer than
         /// five fields or an odd coordinate count; a non-numeric field throws from double.Parse.
+        /// Numbers use the invariant culture, so "." is the decimal point everywhere.
         /// </summary>
         public bool loadFromString(string region)
         {
@@ -28,8 +30,8 @@ namespace LorriRa
             if (strList[0] != "1" || strList.Length < 5)
                 return false;
 
-            MinHeight = double.Parse(strList[1]);
-            MaxHeight = double.Parse(strList[2]);
+            MinHeight = double.Parse(strList[1], CultureInfo.InvariantCulture);
+            MaxHeight = double.Parse(strList[2], CultureInfo.InvariantCulture);
 
             // After the tag and two heights the rest must pair up as X,Y. For example, 9 fields
             // leave 6, which is 3 vertices.
@@ -40,8 +42,8 @@ namespace LorriRa
             Points = new double[numVertices * 2];
             for (int i = 0; i < numVertices; i++)
             {
-                Points[i * 2] = double.Parse(strList[3 + i * 2]);
-                Points[i * 2 + 1] = double.Parse(strList[3 + i * 2 + 1]);
+                Points[i * 2] = double.Parse(strList[3 + i * 2], CultureInfo.InvariantCulture);
+                Points[i * 2 + 1] = double.Parse(strList[3 + i * 2 + 1], CultureInfo.InvariantCulture);
             }
 
             return true;
@@ -108,13 +110,14 @@ namespace LorriRa
             double cellSize = (1 << baseLOD) * 30.0;
 
             int cellX0, cellY0, cellZ0, cellX1, cellY1, cellZ1;
-            // The cast truncates toward zero. Cell indices are inclusive at both ends.
-            cellX0 = (int)(minX / cellSize);
-            cellY0 = (int)(minY / cellSize);
-            cellZ0 = (int)(minZ / cellSize);
-            cellX1 = (int)(maxX / cellSize);
-            cellY1 = (int)(maxY / cellSize);
-            cellZ1 = (int)(maxZ / cellSize);
+            // Floor puts a negative coordinate in the cell below zero. Cell indices are inclusive at
+            // both ends.
+            cellX0 = (int)Math.Floor(minX / cellSize);
+            cellY0 = (int)Math.Floor(minY / cellSize);
+            cellZ0 = (int)Math.Floor(minZ / cellSize);
+            cellX1 = (int)Math.Floor(maxX / cellSize);
+            cellY1 = (int)Math.Floor(maxY / cellSize);
+            cellZ1 = (int)Math.Floor(maxZ / cellSize);
 
             for (int cellZ = cellZ0; cellZ <= cellZ1; cellZ += rangeDimension)
             {
@@ -170,11 +173,11 @@ namespace LorriRa
             double cellSize = (1 << baseLOD) * 30.0;
 
             int cellX0, cellY0, cellX1, cellY1;
-            cellX0 = (int)(minX / cellSize);
+            cellX0 = (int)Math.Floor(minX / cellSize);
             // The VF Z extent is used as the second grid axis here.
-            cellY0 = (int)(minZ / cellSize);
-            cellX1 = (int)(maxX / cellSize);
-            cellY1 = (int)(maxZ / cellSize);
+            cellY0 = (int)Math.Floor(minZ / cellSize);
+            cellX1 = (int)Math.Floor(maxX / cellSize);
+            cellY1 = (int)Math.Floor(maxZ / cellSize);
 
             for (int cellY = cellY0; cellY <= cellY1; cellY += rangeDimension)
             {
@@ -200,7 +203,8 @@ namespace LorriRa
         }
     
         /// <summary>
-        /// Copies the id, the heights and the VF outline into a new region.
+        /// Copies the id, the heights, the outline and the VF outline into a new region; a missing
+        /// outline stays null.
         /// </summary>
         public Region25D Clone()
         {
@@ -211,9 +215,8 @@ namespace LorriRa
             region.MaxHeight = MaxHeight;
             region.VFMinHeight = VFMinHeight;
             region.VFMaxHeight = VFMaxHeight;
-            region.VFPoints = new double[VFPoints.Length];
-            for(int i = 0; i < VFPoints.Length; i++)
-                region.VFPoints[i] = VFPoints[i];
+            region.Points = (double[])Points?.Clone();
+            region.VFPoints = (double[])VFPoints?.Clone();
 
             return region;
         }   

@@ -109,6 +109,8 @@ public class LorriRaRawConnection : ILorriRaRawConnection
         bool readingSize = true;
         int sizeBytes = 0;
         var sizeBytesBuffer = new byte[4];
+        // This loop's own source: once the caller disconnects, or connects anew, it is cancelled.
+        var cancellation = _cancellationTokenSource!;
 
         try
         {
@@ -173,7 +175,10 @@ public class LorriRaRawConnection : ILorriRaRawConnection
         }
         finally
         {
-            await DisconnectAsync();
+            // Only a loop that ended by itself disconnects; a cancelled one was already
+            // disconnected by the caller, and may no longer own the connection.
+            if (!cancellation.IsCancellationRequested)
+                await DisconnectAsync();
         }
     }
 

@@ -92,6 +92,8 @@ public class LorriRaWebSocketConnection : ILorriRaConnection
     {
         var buffer = new byte[8192];
         var messageBuffer = new MemoryStream();
+        // This loop's own source: once the caller disconnects, or connects anew, it is cancelled.
+        var cancellation = _cancellationTokenSource!;
 
         try
         {
@@ -125,7 +127,10 @@ public class LorriRaWebSocketConnection : ILorriRaConnection
         }
         finally
         {
-            await DisconnectAsync();
+            // Only a loop that ended by itself disconnects; a cancelled one was already
+            // disconnected by the caller, and may no longer own the connection.
+            if (!cancellation.IsCancellationRequested)
+                await DisconnectAsync();
         }
     }
 

@@ -124,11 +124,12 @@ namespace CloudClient.LorriRa
 		{
 			lock (_lockObject)
 			{
-				// A layer id holding a different layer kind is replaced by a fresh mesh layer; the
-				// old layer object is dropped without its Release being called.
+				// A layer id holding a different layer kind is released and replaced by a fresh mesh
+				// layer.
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerMesh meshLayer))
 				{
 					meshLayer = new LorriRaCellDataLayerMesh();
+					cellDataLayer?.Release();
 					_layers[layer] = meshLayer;
 				}
 
@@ -153,6 +154,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerPoints pointsLayer))
 				{
 					pointsLayer = new LorriRaCellDataLayerPoints();
+					cellDataLayer?.Release();
 					_layers[layer] = pointsLayer;
 				}
 
@@ -170,6 +172,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerOrtho textureLayer))
 				{
 					textureLayer = new LorriRaCellDataLayerOrtho();
+					cellDataLayer?.Release();
 					_layers[layer] = textureLayer;
 				}
 
@@ -189,6 +192,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerVoxels voxelsLayer))
 				{
 					voxelsLayer = new LorriRaCellDataLayerVoxels();
+					cellDataLayer?.Release();
 					_layers[layer] = voxelsLayer;
 				}
 
@@ -204,6 +208,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerDensity densityLayer))
 				{
 					densityLayer = new LorriRaCellDataLayerDensity();
+					cellDataLayer?.Release();
 					_layers[layer] = densityLayer;
 				}
 
@@ -219,6 +224,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerBlocks blocksLayer))
 				{
 					blocksLayer = new LorriRaCellDataLayerBlocks();
+					cellDataLayer?.Release();
 					_layers[layer] = blocksLayer;
 				}
 
@@ -234,6 +240,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerVectors vectorsLayer))
 				{
 					vectorsLayer = new LorriRaCellDataLayerVectors();
+					cellDataLayer?.Release();
 					_layers[layer] = vectorsLayer;
 				}
 
@@ -249,6 +256,7 @@ namespace CloudClient.LorriRa
 				if (!_layers.TryGetValue(layer, out var cellDataLayer) || !(cellDataLayer is LorriRaCellDataLayerComposite compositeLayer))
 				{
 					compositeLayer = new LorriRaCellDataLayerComposite();
+					cellDataLayer?.Release();
 					_layers[layer] = compositeLayer;
 				}
 

@@ -12,12 +12,14 @@ namespace CloudClient.Services;
 public class LorriRaRestClient : IDisposable
 {
     private readonly HttpClient _httpClient;
+    private readonly bool _ownsHttpClient;
     private readonly ILogger<LorriRaRestClient>? _logger;
     private readonly JsonSerializerOptions _jsonOptions;
 
     public LorriRaRestClient(HttpClient? httpClient = null, ILogger<LorriRaRestClient>? logger = null)
     {
         _httpClient = httpClient ?? new HttpClient();
+        _ownsHttpClient = httpClient == null;
         _logger = logger;
         _jsonOptions = new JsonSerializerOptions
         {
@@ -238,7 +240,9 @@ public class LorriRaRestClient : IDisposable
 
     public void Dispose()
     {
-        _httpClient?.Dispose();
+        // A client handed in by the caller stays open for the caller's other users.
+        if (_ownsHttpClient)
+            _httpClient?.Dispose();
     }
 }
 
