@@ -129,9 +129,11 @@ public class ViewMetaTests
         Assert.Equal(dataFrame.customAttributeOffsets, clonedFrame.customAttributeOffsets);
 
         // A clone's lists are its own.
-        var clonedOrtho = (LorriRaMetaOrthoImagery)view.Clone().Components[2];
-        clonedOrtho.WMS_Layers.Add("lakes");
+        var clone = view.Clone();
+        ((LorriRaMetaOrthoImagery)clone.Components[2]).WMS_Layers.Add("lakes");
+        ((LorriRaMetaSurfaceOperation)clone.Components[1]).ImageComponents.Add(3);
         Assert.Equal(new[] { "roads", "rivers" }, ((LorriRaMetaOrthoImagery)view.Components[2]).WMS_Layers);
+        Assert.True(FullView().Equals(view));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Azure;
 using Azure.Data.Tables;
 using Microsoft.Extensions.Logging;
@@ -255,13 +256,13 @@ public class AzureTableProvider : IDataBaseProvider
                 // Get current value and add to it
                 var currentValue = 0.0;
                 // A missing property counts as 0. A stored double is used directly, and other
-                // values are parsed as text in the current culture. Text that won't parse also
+                // values are parsed as text in the invariant culture. Text that won't parse also
                 // counts as 0, e.g. "2.5" + 1 stores 3.5, but "abc" + 1 stores 1.
                 if (entity.ContainsKey(property))
                 {
                     if (entity[property] is double doubleVal)
                         currentValue = doubleVal;
-                    else if (double.TryParse(entity[property]?.ToString(), out var parsedValue))
+                    else if (double.TryParse(entity[property]?.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsedValue))
                         currentValue = parsedValue;
                 }
                 

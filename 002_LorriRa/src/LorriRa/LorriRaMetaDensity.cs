@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 #pragma warning disable 162
 
@@ -63,18 +64,18 @@ namespace LorriRa
             Material mt = new Material();
             // Only an input with exactly 9 comma-separated items is parsed. Any other input
             // returns the defaults, which are white, no maps and an error of 0.00005. Item 0 is
-            // ignored. Parsing follows the current culture.
+            // ignored. Numbers are parsed in the invariant culture, since commas separate items.
             string[] items = value.Split(',');
             if (items.Length == 9) {
-                mt.color[0] = (float)Convert.ToDecimal(items[1]);
-                mt.color[1] = (float)Convert.ToDecimal(items[2]);
-                mt.color[2] = (float)Convert.ToDecimal(items[3]);
-                mt.color[3] = (float)Convert.ToDecimal(items[4]);
+                mt.color[0] = (float)Convert.ToDecimal(items[1], CultureInfo.InvariantCulture);
+                mt.color[1] = (float)Convert.ToDecimal(items[2], CultureInfo.InvariantCulture);
+                mt.color[2] = (float)Convert.ToDecimal(items[3], CultureInfo.InvariantCulture);
+                mt.color[3] = (float)Convert.ToDecimal(items[4], CultureInfo.InvariantCulture);
                 mt.diffuse = items[5] == "1";
                 mt.normal = items[6] == "1";
                 mt.gradient = items[7];
                 mt.Version = 0;
-                mt.simplificationError = double.Parse(items[8]);
+                mt.simplificationError = double.Parse(items[8], CultureInfo.InvariantCulture);
             }
             return mt;
         }

@@ -87,6 +87,7 @@ namespace LorriRa
 	        PatternMax = LorriRaMetaSerializer.DeserializeDouble(array);
 	        // ReadByte returns -1 at end of stream, so the loop then runs zero times.
 	        var regionsSize = array.ReadByte();
+	        Regions.Clear();
 	        for (var r = 0; r < regionsSize; r++)
 	        {
 		        var newRegion = new Region25D();
@@ -102,8 +103,6 @@ namespace LorriRa
 		        newRegion.VFMinHeight = LorriRaMetaSerializer.DeserializeDouble(array);
 		        newRegion.VFMaxHeight = LorriRaMetaSerializer.DeserializeDouble(array);
 
-		        // Regions are appended without clearing, so reading into a used instance keeps its
-		        // earlier entries.
 		        Regions.Add(newRegion);
 	        }
             DeserializeProperties(array);

@@ -63,6 +63,7 @@ namespace LorriRa
 			this.Version = LorriRaMetaSerializer.DeserializeUShort (array);
 			this.OpId = (byte)array.ReadByte ();
 			int imageCount = array.ReadByte ();
+			this.ImageComponents.Clear ();
 			for (int i = 0; i < imageCount; ++i) {
 				int compIndex = array.ReadByte ();
 				this.ImageComponents.Add ((byte)compIndex);
@@ -82,8 +83,8 @@ namespace LorriRa
 		}
 
 		/// <summary>
-		/// OpA and OpB are cloned deeply, but ImageComponents and Attributes are the same instances
-		/// as in the original.
+		/// OpA and OpB are cloned deeply and ImageComponents is copied, but Attributes is the same
+		/// instance as in the original.
 		/// </summary>
 		public override LorriRaMetaElement Clone()
 		{
@@ -91,7 +92,7 @@ namespace LorriRa
 			{
 				Version = this.Version,
 				OpId = this.OpId,
-				ImageComponents = this.ImageComponents,
+				ImageComponents = new System.Collections.Generic.List<byte>(this.ImageComponents),
 				OpA = this.OpA != null ? (LorriRaMetaSurface)this.OpA.Clone () : null,
 				OpB = this.OpB != null ? (LorriRaMetaSurface)this.OpB.Clone () : null,
 				Properties = new System.Collections.Generic.Dictionary<string, string>(this.Properties)
