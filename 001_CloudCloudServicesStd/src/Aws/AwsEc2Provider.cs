@@ -61,7 +61,7 @@ public class AwsEc2Provider : IInstanceProvider
                 }
                 catch
                 {
-                    await _client.TerminateInstancesAsync(new TerminateInstancesRequest { InstanceIds = new List<string> { instanceId } });
+                    await TerminateInstanceAsync(instanceId);
                     throw;
                 }
             }

@@ -6,8 +6,9 @@ using Microsoft.Extensions.Logging;
 namespace Cloud.CloudServices.Std.Azure;
 
 /// <summary>
-/// Issues blob SAS tokens and tracks them in an in-process concurrent dictionary. Validation and revocation
-/// see only tokens issued by this instance, and all of them are lost when the process ends.
+/// Issues blob SAS tokens and tracks them in an in-process concurrent dictionary. Validation and
+/// revocation see only tokens issued by this instance, and all of them are lost when the process
+/// ends.
 /// </summary>
 public class AzureTokenProvider : ITokenProvider
 {
