@@ -14,7 +14,7 @@ namespace LorriRa
         public string Id;
         public string Config;
         public LorriRaMetaDensity()
-            : base(5)
+            : base(LorriRaMetaID.META_TYPE_DENSITY)
         { }
 
         public override void Serialize(Stream array)

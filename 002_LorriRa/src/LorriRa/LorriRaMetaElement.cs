@@ -201,34 +201,34 @@ namespace LorriRa
     internal static LorriRaMetaLayer createSurfaceLayer(int type)
     {
 	    LorriRaMetaLayer retvalue = null;
-        if(type == 0)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_HM)
             retvalue = new LorriRaMetaLayerHM();
         else
-        if(type == 1)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_BM)
             retvalue = new LorriRaMetaLayerBM();
         else
-        if(type == 5)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_MT)
             retvalue = new LorriRaMetaLayerMT();
         else
-        if(type == 2)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_VG_PYTHON)
             retvalue = new LorriRaMetaLayerPython();
         else
-        if(type == 6)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_VOXMESH)
             retvalue = new LorriRaMetaLayerVoxelMesh();
         else
-        if(type == 3)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_VOXOP)
             retvalue = new LorriRaMetaLayerVoxOp();
         else
-        if(type == 8)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_VOXPC)
             retvalue = new LorriRaMetaLayerVOXPC();
         else
-        if(type == 11)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_ORTHO_VOX)
             retvalue = new LorriRaMetaLayerORTHOVOX();
         else
-        if(type == 9)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_PLANEGEN)
             retvalue = new LorriRaMetaLayerPG();
         else
-        if(type == 12)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_SURF_COMPOSITE)
             retvalue = new LorriRaMetaLayerSurfComposite();
         return retvalue;
     }
@@ -239,9 +239,9 @@ namespace LorriRa
     internal static LorriRaMetaLayer createBlockLayer(int type)
     {
         LorriRaMetaLayer retvalue = null;
-        if(type == 1)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_BM)
             retvalue = new LorriRaMetaLayerBM();
-        if (type == 5) 
+        if (type == LorriRaMetaID.META_SURFACE_LAYER_MT) 
             retvalue = new LorriRaMetaLayerMT();
 
         return retvalue;
@@ -253,11 +253,11 @@ namespace LorriRa
     internal static LorriRaMetaLayer createMeshLayer(int type)
     {
         LorriRaMetaLayer retvalue = null;
-        if(type == 6)
+        if(type == LorriRaMetaID.META_SURFACE_LAYER_VOXMESH)
             retvalue = new LorriRaMetaLayerVoxelMesh();
-        if (type == 7) 
+        if (type == LorriRaMetaID.META_SURFACE_LAYER_IDXMESH) 
             retvalue = new LorriRaMetaLayerIDXMesh();
-        if (type == 11)
+        if (type == LorriRaMetaID.META_SURFACE_LAYER_ORTHO_VOX)
             retvalue = new LorriRaMetaLayerORTHOVOX();
         return retvalue;
     }
@@ -267,42 +267,42 @@ namespace LorriRa
     /// </summary>
     internal static LorriRaMetaComponent createComponent(int type)
     {
-        if (type == 1)
+        if (type == LorriRaMetaID.META_TYPE_ORTHOIMG)
         {
             return new LorriRaMetaOrthoImagery();
         }
         else
-        if (type == 2)
+        if (type == LorriRaMetaID.META_TYPE_POINTCLOUD)
         {
             return new LorriRaMetaPointCloud();
         }
         else
-        if (type == 3)
+        if (type == LorriRaMetaID.META_TYPE_MESH)
         {
             return new LorriRaMetaIndexedMesh(null);
         }
         else
-        if (type == 4)
+        if (type == LorriRaMetaID.META_TYPE_VOXELS)
         {
             return new LorriRaMetaVoxelsFinal(null, null, null, null);
         }
         else
-        if (type == 6)
+        if (type == LorriRaMetaID.META_TYPE_BLOCKTREE)
         {
             return new LorriRaMetaBlockTree(null);
         }
         else
-        if (type == 5)
+        if (type == LorriRaMetaID.META_TYPE_DENSITY)
         {
             return new LorriRaMetaDensity();
         }
         else
-        if (type == 7)
+        if (type == LorriRaMetaID.META_TYPE_VECTOR)
         {
             return new LorriRaMetaVector();
         }
         else
-        if (type == 8)
+        if (type == LorriRaMetaID.META_TYPE_SURFACE_COMPOSITE)
         {
             return new LorriRaMetaSurfComposite();
         }

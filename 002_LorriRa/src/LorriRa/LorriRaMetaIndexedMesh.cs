@@ -20,7 +20,7 @@ namespace LorriRa
         public List<byte> ImageComponents = new List<byte>();
 
         public LorriRaMetaIndexedMesh(LorriRaMetaLayer Layer)
-            : base(3)
+            : base(LorriRaMetaID.META_TYPE_MESH)
         {
             this.Layer = Layer;
             Version = 1;
@@ -92,7 +92,7 @@ namespace LorriRa
         public List<byte> ImageComponents = new List<byte>();
 
         public LorriRaMetaVector()
-            : base(7)
+            : base(LorriRaMetaID.META_TYPE_VECTOR)
         { }
 
         public override void Serialize(Stream array)
@@ -168,7 +168,7 @@ namespace LorriRa
         public List<byte> ImageComponents = new List<byte>();
 
         public LorriRaMetaBlockTree(List<LorriRaMetaLayer> LayerStack)
-            : base(6)
+            : base(LorriRaMetaID.META_TYPE_BLOCKTREE)
         {
             this.LayerStack = LayerStack;
         }

@@ -30,7 +30,7 @@ namespace LorriRa
 		/// <summary>
 		/// The box starts as all zeros.
 		/// </summary>
-		public LorriRaMetaLayerBM() : base(1)
+		public LorriRaMetaLayerBM() : base(LorriRaMetaID.META_SURFACE_LAYER_BM)
 		{
 			AABB_Min_X = 0;
 			AABB_Min_Y = 0;
@@ -140,7 +140,7 @@ namespace LorriRa
 
 	    
 
-	    public LorriRaMetaLayerSurfComposite() : base(12)
+	    public LorriRaMetaLayerSurfComposite() : base(LorriRaMetaID.META_SURFACE_LAYER_SURF_COMPOSITE)
 	    {
 		    AABB_Min_X = 0;
 		    AABB_Min_Y = 0;

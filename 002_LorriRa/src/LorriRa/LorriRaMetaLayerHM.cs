@@ -17,7 +17,7 @@ namespace LorriRa
 		public double ColorMin;
 		public double ColorMax;
 
-		public LorriRaMetaLayerHM() : base(0)
+		public LorriRaMetaLayerHM() : base(LorriRaMetaID.META_SURFACE_LAYER_HM)
 		{
 			Version = 0;
 			IndexPageVersion = 0;

@@ -15,7 +15,7 @@ namespace LorriRa
 		public double AABB_Max_Z = 0;
 		public string Config;
 		
-		public LorriRaMetaLayerIDXMesh() : base(7) { }
+		public LorriRaMetaLayerIDXMesh() : base(LorriRaMetaID.META_SURFACE_LAYER_IDXMESH) { }
 		
 		/// <summary>
 		/// Written after the base header: versions, Id, Config, then min X, Y, Z and max X, Y, Z,

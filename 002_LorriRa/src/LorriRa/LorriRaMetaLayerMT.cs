@@ -21,7 +21,7 @@ namespace LorriRa
         public double PatternMax;
         public List<Region25D> Regions;
 
-		public LorriRaMetaLayerMT() : base(5)
+		public LorriRaMetaLayerMT() : base(LorriRaMetaID.META_SURFACE_LAYER_MT)
 		{
             Regions = new List<Region25D>();
         }

@@ -14,7 +14,7 @@ namespace LorriRa
 		public double AABB_Max_Z = 0;
 		public byte poly2d  = 0;
 		
-		public LorriRaMetaLayerORTHOVOX() : base(11) { }
+		public LorriRaMetaLayerORTHOVOX() : base(LorriRaMetaID.META_SURFACE_LAYER_ORTHO_VOX) { }
 		
 		public override void Serialize(System.IO.Stream array)
 		{

@@ -15,7 +15,7 @@ namespace LorriRa
 		public double PlaneC;
 		public double PlaneD;
 
-		public LorriRaMetaLayerPG() : base(9)
+		public LorriRaMetaLayerPG() : base(LorriRaMetaID.META_SURFACE_LAYER_PLANEGEN)
 		{
 		}
 

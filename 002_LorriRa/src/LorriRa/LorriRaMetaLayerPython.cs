@@ -40,7 +40,7 @@ namespace LorriRa
 	        };
         }
 
-        public LorriRaMetaLayerPython() : base(2)
+        public LorriRaMetaLayerPython() : base(LorriRaMetaID.META_SURFACE_LAYER_VG_PYTHON)
 		{
 		}
 

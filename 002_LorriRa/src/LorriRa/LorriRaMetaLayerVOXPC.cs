@@ -13,7 +13,7 @@ namespace LorriRa
 		public double AABB_Max_Y = 0;
 		public double AABB_Max_Z = 0;
 
-		public LorriRaMetaLayerVOXPC() : base(8) { }
+		public LorriRaMetaLayerVOXPC() : base(LorriRaMetaID.META_SURFACE_LAYER_VOXPC) { }
 		
 		/// <summary>
 		/// Layout: versions, Id, six bounding box doubles in min-then-max, X-Y-Z order, then

@@ -6,7 +6,7 @@ namespace LorriRa
 	/// </summary>
 	public class LorriRaMetaLayerVoxOp : LorriRaMetaLayer
 	{
-		public LorriRaMetaLayerVoxOp() : base(3) { }
+		public LorriRaMetaLayerVoxOp() : base(LorriRaMetaID.META_SURFACE_LAYER_VOXOP) { }
 		
 		/// <summary>
 		/// Unlike the other layers, no IndexPageVersion is written here, so the reader must not

@@ -26,7 +26,7 @@ namespace LorriRa
 		public double ColorMax3;
 		public uint meshCount;
 		
-		public LorriRaMetaLayerVoxelMesh() : base(6) { }
+		public LorriRaMetaLayerVoxelMesh() : base(LorriRaMetaID.META_SURFACE_LAYER_VOXMESH) { }
 		
 		/// <summary>
 		/// Field order here is the wire format: Deserialize must read the same fields in the same

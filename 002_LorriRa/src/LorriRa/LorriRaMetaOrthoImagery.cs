@@ -56,7 +56,7 @@ namespace LorriRa
         public string WMTS_TileLayer;
 
         public LorriRaMetaOrthoImagery()
-            : base(1)
+            : base(LorriRaMetaID.META_TYPE_ORTHOIMG)
         { }
 
         public override void Serialize(Stream array)

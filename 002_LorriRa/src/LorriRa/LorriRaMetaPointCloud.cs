@@ -9,7 +9,7 @@ namespace LorriRa
 		public string Id;
 		public string Config;
 
-		public LorriRaMetaPointCloud() : base (2) { }
+		public LorriRaMetaPointCloud() : base (LorriRaMetaID.META_TYPE_POINTCLOUD) { }
 	
 		/// <summary>
 		/// Layout after the base header: Version, IndexPageVersion, Id, Config, then properties.

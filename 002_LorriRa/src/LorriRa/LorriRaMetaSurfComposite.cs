@@ -19,7 +19,7 @@ namespace LorriRa
         public double AABB_Max_Y;
         public double AABB_Max_Z;
 
-        public LorriRaMetaSurfComposite() : base(8) {
+        public LorriRaMetaSurfComposite() : base(LorriRaMetaID.META_TYPE_SURFACE_COMPOSITE) {
             Id = "";
             AABB_Min_X = 0.0;
             AABB_Min_Y = 0.0;

@@ -14,7 +14,7 @@ namespace LorriRa
 		/// A non-null set is used as given and gains the four defaults, so the caller's set is
 		/// changed.
 		/// </summary>
-		public LorriRaMetaSurface (System.Collections.Generic.HashSet<LorriRaVoxelAttribute> Attributes) : base(0) 
+		public LorriRaMetaSurface (System.Collections.Generic.HashSet<LorriRaVoxelAttribute> Attributes) : base(LorriRaMetaID.META_TYPE_SURFACE) 
 		{
 			if (Attributes == null)
 			{

@@ -71,7 +71,7 @@ namespace LorriRa
 			this.OpA = DeserializeSurface (array);
 			this.OpB = null;
 			// An OpId of 0 means a single-operand operation with no second surface in the stream.
-			if (this.OpId != 0) {
+			if (this.OpId != LorriRaMetaID.META_OP_NONE) {
 				this.OpB = DeserializeSurface (array); 
 			}
 			int count = array.ReadByte ();

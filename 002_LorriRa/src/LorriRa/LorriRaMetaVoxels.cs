@@ -19,7 +19,7 @@ namespace LorriRa
         public abstract bool IsComplex();
 
         public LorriRaMetaVoxels(HashSet<LorriRaVoxelAttribute> Attributes, HashSet<string> CustomAttributes)
-            : base(4)
+            : base(LorriRaMetaID.META_TYPE_VOXELS)
         {
             this.Attributes = Attributes;
             this.CustomAttributes = CustomAttributes;

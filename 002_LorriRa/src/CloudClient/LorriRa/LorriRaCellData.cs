@@ -18,7 +18,7 @@ namespace CloudClient.LorriRa
 
 		public override void Release()
 		{
-			for (int i = 0; i < 7; i++)
+			for (int i = 0; i < meshes.Length; i++)
 			{
 				if (meshes[i] != null)
 				{
@@ -34,7 +34,7 @@ namespace CloudClient.LorriRa
 
 		public override void Release()
 		{
-			for (int i = 0; i < 3; i++)
+			for (int i = 0; i < textures.Length; i++)
 			{
 				if (textures[i] != null)
 				{

@@ -40,7 +40,7 @@ namespace CloudClient.LorriRa
         {
             byte[] buffer = new byte[2000];
             int len;
-            while ((len = input.Read(buffer, 0, 2000)) > 0)
+            while ((len = input.Read(buffer, 0, buffer.Length)) > 0)
             {
                 output.Write(buffer, 0, len);
             }
@@ -80,7 +80,7 @@ namespace CloudClient.LorriRa
                 if (ptr + 4 > decompressedData.Length) return null;
                 int x = LorriRaUtility.raw_byte_to_int(decompressedData, (int)ptr);
                 ptr += 4;
-                double xDouble = (1.05 * x - 80532636.7625) / 2147483647.0;
+                double xDouble = (1.05 * x - 80532636.7625) / int.MaxValue;
                 meshData.Vertices[3 * i] = (float)xDouble;
                 if (firstX)
                 {
@@ -101,7 +101,7 @@ namespace CloudClient.LorriRa
                 if (ptr + 4 > decompressedData.Length) return null;
                 int y = LorriRaUtility.raw_byte_to_int(decompressedData, (int)ptr);
                 ptr += 4;
-                double yDouble = (1.05 * y - 80532636.7625) / 2147483647.0;
+                double yDouble = (1.05 * y - 80532636.7625) / int.MaxValue;
                 meshData.Vertices[3 * i + 1] = (float)yDouble;
                 if (firstY)
                 {
@@ -122,7 +122,7 @@ namespace CloudClient.LorriRa
                 if (ptr + 4 > decompressedData.Length) return null;
                 int z = LorriRaUtility.raw_byte_to_int(decompressedData, (int)ptr);
                 ptr += 4;
-                double zDouble = (1.05 * z - 80532636.7625) / 2147483647.0;
+                double zDouble = (1.05 * z - 80532636.7625) / int.MaxValue;
                 meshData.Vertices[3 * i + 2] = (float)zDouble;
                 if (firstZ)
                 {
@@ -253,7 +253,7 @@ namespace CloudClient.LorriRa
                 if (ptr + 4 > decompressedData.Length) return null;
                 int x = LorriRaUtility.raw_byte_to_int(decompressedData, (int)ptr);
                 ptr += 4;
-                double xDouble = (1.05 * x - 80532636.7625) / 2147483647.0;
+                double xDouble = (1.05 * x - 80532636.7625) / int.MaxValue;
                 pointData.Points[3 * i] = (float)xDouble;
                 if (firstX)
                 {
@@ -274,7 +274,7 @@ namespace CloudClient.LorriRa
                 if (ptr + 4 > decompressedData.Length) return pointData;
                 int y = LorriRaUtility.raw_byte_to_int(decompressedData, (int)ptr);
                 ptr += 4;
-                double yDouble = (1.05 * y - 80532636.7625) / 2147483647.0;
+                double yDouble = (1.05 * y - 80532636.7625) / int.MaxValue;
                 pointData.Points[3 * i + 1] = (float)yDouble;
                 if (firstY)
                 {
@@ -295,7 +295,7 @@ namespace CloudClient.LorriRa
                 if (ptr + 4 > decompressedData.Length) return pointData;
                 int z = LorriRaUtility.raw_byte_to_int(decompressedData, (int)ptr);
                 ptr += 4;
-                double zDouble = (1.05 * z - 80532636.7625) / 2147483647.0;
+                double zDouble = (1.05 * z - 80532636.7625) / int.MaxValue;
                 pointData.Points[3 * i + 2] = (float)zDouble;
                 if (firstZ)
                 {
