@@ -21,7 +21,7 @@ namespace LorriRa
         {
             base.Serialize(array);
             LorriRaMetaSerializer.SerializeUShort(Version, array);
-            LorriRaMetaSerializer.SerializeUShort((ushort)IndexPageVersion, array);
+            LorriRaMetaSerializer.SerializeUShort(IndexPageVersion, array);
             LorriRaMetaSerializer.SerializeStr(Id, array);
             LorriRaMetaSerializer.SerializeBase64(Config, array);
             SerializeProperties(array);

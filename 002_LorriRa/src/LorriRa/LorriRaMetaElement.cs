@@ -40,8 +40,7 @@ namespace LorriRa
 		ushort length = DeserializeUShort(array);
 		byte[] readByte = new byte[length];
         array.Read(readByte, 0, length);
-        var strs = System.Text.Encoding.ASCII.GetString(readByte);
-		return strs;
+        return System.Text.Encoding.ASCII.GetString(readByte);
 	}
     /// <summary>
     /// The text is decoded before writing, so the stream holds the raw bytes behind a two-byte
@@ -87,8 +86,7 @@ namespace LorriRa
     {
 		byte[] outBytes = new byte[2];
 	    array.Read(outBytes, 0, 2);
-	    int result = BitConverter.ToUInt16(outBytes, 0);
-	    return (ushort)result;
+	    return BitConverter.ToUInt16(outBytes, 0);
     }
 
     public static uint DeserializeUInt(Stream array)
@@ -153,13 +151,10 @@ namespace LorriRa
         array.Write(outBytes, 0, outBytes.Length);
     }
 
-    /// <summary>
-    /// 4 * 2 is the 8 bytes of a double.
-    /// </summary>
     public static double DeserializeDouble(Stream array)
     {
-	    byte[] outBytes = new byte[4 * 2];
-        array.Read(outBytes, 0, 4 * 2);
+	    byte[] outBytes = new byte[8];
+        array.Read(outBytes, 0, 8);
         return BitConverter.ToDouble(outBytes, 0);
     }
 

@@ -99,7 +99,7 @@ namespace LorriRa
         {
             base.Serialize(array);
             LorriRaMetaSerializer.SerializeUShort(Version, array);
-            LorriRaMetaSerializer.SerializeUShort((ushort)IndexPageVersion, array);
+            LorriRaMetaSerializer.SerializeUShort(IndexPageVersion, array);
             LorriRaMetaSerializer.SerializeStr(Id, array);
             LorriRaMetaSerializer.SerializeStr(SourceType, array);
             LorriRaMetaSerializer.SerializeDouble(AABB_Min_X, array);
@@ -108,7 +108,7 @@ namespace LorriRa
             LorriRaMetaSerializer.SerializeDouble(AABB_Max_X, array);
             LorriRaMetaSerializer.SerializeDouble(AABB_Max_Y, array);
             LorriRaMetaSerializer.SerializeDouble(AABB_Max_Z, array);
-            LorriRaMetaSerializer.SerializeUShort((ushort)AttributeCount, array);
+            LorriRaMetaSerializer.SerializeUShort(AttributeCount, array);
             array.WriteByte((byte)ImageComponents.Count);
             foreach (byte component in ImageComponents)
                 array.WriteByte(component);

@@ -63,7 +63,7 @@ namespace LorriRa
         {
             base.Serialize(array);
             LorriRaMetaSerializer.SerializeUShort(Version, array);
-            LorriRaMetaSerializer.SerializeUShort((ushort)IndexPageVersion, array);
+            LorriRaMetaSerializer.SerializeUShort(IndexPageVersion, array);
 
             // The format byte is present only when the flag is set, so a reader must branch on the
             // flag before it reads the format.

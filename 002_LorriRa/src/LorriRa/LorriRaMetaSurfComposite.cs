@@ -33,7 +33,7 @@ namespace LorriRa
         {
             base.Serialize(array);
             LorriRaMetaSerializer.SerializeUShort(Version, array);
-            LorriRaMetaSerializer.SerializeUShort((ushort)IndexPageVersion, array);
+            LorriRaMetaSerializer.SerializeUShort(IndexPageVersion, array);
             LorriRaMetaSerializer.SerializeStr(Id, array);
             LorriRaMetaSerializer.SerializeDouble(AABB_Min_X, array);
             LorriRaMetaSerializer.SerializeDouble(AABB_Min_Y, array);

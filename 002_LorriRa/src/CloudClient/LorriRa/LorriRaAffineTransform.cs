@@ -51,7 +51,7 @@ namespace CloudClient.LorriRa
 
             // The voxel point equal to TVF maps to the world centre TWC. X and Z are 640*1024*768
             // = 503316480, and Y is 122880.
-            TVF[0] = (double)(640 * 1024) * 768.0; TVF[1] = 120.0 * 1024.0; TVF[2] = (double)(640 * 1024) * 768.0;
+            TVF[0] = 640 * 1024 * 768.0; TVF[1] = 120.0 * 1024.0; TVF[2] = 640 * 1024 * 768.0;
 
             TWC[0] = WC_CENT.X;
             TWC[1] = WC_CENT.Y;
