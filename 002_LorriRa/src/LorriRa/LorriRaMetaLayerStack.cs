@@ -66,11 +66,11 @@ namespace LorriRa
 			for (int i = 0; i < count; ++i) {
 				// The leading byte read here is the layer type id that the layer's base header
 				// wrote, used to pick the concrete class.
-				LorriRaMetaLayer surf = LorriRaMetaSerializer.createSurfaceLayer(array.ReadByte ());
-				surf.Deserialize (array);
+				LorriRaMetaLayer layer = LorriRaMetaSerializer.createSurfaceLayer(array.ReadByte ());
+				layer.Deserialize (array);
 				
 				int mergeMode = array.ReadByte ();
-				this.LayerStack.Add (surf);
+				this.LayerStack.Add (layer);
 				this.LayerMergeModes.Add (mergeMode);
 			}
 			

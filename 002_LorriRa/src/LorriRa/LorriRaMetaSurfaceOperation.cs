@@ -50,9 +50,9 @@ namespace LorriRa
 		/// </summary>
 		private LorriRaMetaSurface DeserializeSurface (Stream array)
 		{
-			int layerId = array.ReadByte ();
+			int type = array.ReadByte ();
 			int complex = array.ReadByte ();
-			LorriRaMetaSurface res = LorriRaMetaSerializer.createSurface (layerId, complex == 1);
+			LorriRaMetaSurface res = LorriRaMetaSerializer.createSurface (type, complex == 1);
 			res.Deserialize (array);
 			return res;
 		}

@@ -165,8 +165,8 @@ namespace LorriRa
                 Attributes.Add(att);
             }
             CustomAttributes = new HashSet<string>();
-            ushort toffset = LorriRaMetaSerializer.DeserializeUShort(array);
-            for (int i = 0; i < toffset; ++i)
+            ushort customAttributesCount = LorriRaMetaSerializer.DeserializeUShort(array);
+            for (int i = 0; i < customAttributesCount; ++i)
             {
                 string setAttribute = LorriRaMetaSerializer.DeserializeStr(array);
                 CustomAttributes.Add(setAttribute);
@@ -239,8 +239,8 @@ namespace LorriRa
                 Attributes.Add(att);
             }
             CustomAttributes = new HashSet<string>();
-            ushort toffset = LorriRaMetaSerializer.DeserializeUShort(array);
-            for (int i = 0; i < toffset; ++i)
+            ushort customAttributesCount = LorriRaMetaSerializer.DeserializeUShort(array);
+            for (int i = 0; i < customAttributesCount; ++i)
             {
                 var setAttribute = LorriRaMetaSerializer.DeserializeStr(array);
                 CustomAttributes.Add(setAttribute);
@@ -273,8 +273,8 @@ namespace LorriRa
         private LorriRaMetaVoxels DeserializeVoxels(Stream array)
         {
             int type = array.ReadByte();
-            int final = array.ReadByte();
-            var vox = LorriRaMetaSerializer.createVoxels(type, (final == 1));
+            int complex = array.ReadByte();
+            var vox = LorriRaMetaSerializer.createVoxels(type, (complex == 1));
             vox.Deserialize(array);
             return vox;
         }

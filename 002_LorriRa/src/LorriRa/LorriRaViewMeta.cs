@@ -58,7 +58,7 @@ namespace LorriRa
             this.Serialize(a);
             meta.Serialize(b);
 
-            // compare lenght
+            // compare length
             if (a.Length != b.Length)
                 return false;
 

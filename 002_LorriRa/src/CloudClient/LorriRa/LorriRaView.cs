@@ -556,7 +556,7 @@ namespace CloudClient.LorriRa
             // Blocks on the async disconnect; Dispose cannot be awaited.
             DisconnectAsync().GetAwaiter().GetResult();
         }
-    }
 
-    #endregion
+        #endregion
+    }
 }

@@ -7,9 +7,6 @@ using Microsoft.Extensions.Logging;
 namespace CloudClient.LorriRa.SpatialLambda
 {
     /// <summary>
-    /// Entity types supported by LorriRa SpatialLambda
-    /// </summary>
-    /// <summary>
     /// Defines the types of entities supported by the LorriRa system.
     /// </summary>
     public class EntityType
@@ -51,9 +48,6 @@ namespace CloudClient.LorriRa.SpatialLambda
         public const int GeoChem = 1073741824;
     }
 
-    /// <summary>
-    /// Attribute types for spatial lambda functions
-    /// </summary>
     /// <summary>
     /// Defines the types of spatial attributes that can be processed by spatial lambda functions.
     /// </summary>
